@@ -218,11 +218,11 @@ namespace VoiceControl
                 return StringTable.GetString903()
                     + (ReplyResolver.GetPlatformHint(AppCatalog.Latest) ?? StringTable.GetString139())
                     + StringTable.GetString904() + LiveTvRouter.GetLiveTvSetting()
-                    + StringTable.GetString905() + ChannelStore.ChannelCount()
+                    + StringTable.GetString905() + ChannelStore.ChannelCount
                     + StringTable.GetString906()
-                    + (ChannelStore.FileChannelCount() == 0
+                    + (ChannelStore.FileChannelCount == 0
                         ? StringTable.GetString137()
-                        : StringTable.GetString177() + ChannelStore.FileChannelCount() + StringTable.GetString907())
+                        : StringTable.GetString177() + ChannelStore.FileChannelCount + StringTable.GetString907())
                     + StringTable.GetString891() + LineupService.BuildStatusText()
                     + StringTable.GetString908() + VoiceRoute.Describe()
                     + StringTable.GetString891()

@@ -45,6 +45,23 @@ namespace Crestron.RAD.Drivers.CableBoxes
             }
         }
 
+        public void Initialize(System.Net.IPAddress ipAddress, int port)
+        {
+            this.Port = port;
+            LoopbackTransport transport = new LoopbackTransport { Route = this._route };
+            this.ConnectionTransport = transport;
+            this._protocol = new AppleTvShellProtocol(transport, this.Id, this._apps, this._route);
+            this.CableBoxProtocol = this._protocol;
+            this._route.Register();
+            this._voice.SetBridgeAddress(ipAddress.ToString());
+            this._apps.Start();
+            VoiceBridge.StartListener();
+            ConsoleRegistrar.Start();
+            GuideService.StartBackgroundRefresh();
+            LineupService.EnsureFetchThread();
+            LicenseGateway.RefreshLicense();
+        }
+
         public void Select(CommandAction action)
         {
             AppLog.Info(StringTable.GetString260() + action.ToString() + StringTable.GetString261());
