@@ -96,6 +96,14 @@ namespace AppleTvShell.Tests
             new Thread(this.Serve) { IsBackground = true }.Start();
         }
 
+        /// <summary>The datagrams that answer a command, given its request id; by default one that says it was done.</summary>
+        internal Func<string, string, string[]> Answer = (id, command) => new[] { Reply(id, StringTable.GetString365()) };
+
+        internal static string Reply(string id, string body)
+        {
+            return StringTable.GetString723() + "|" + id + "|" + body;
+        }
+
         /// <summary>The commands received, each with the box id its header named.</summary>
         internal List<KeyValuePair<string, string>> Received
         {
@@ -140,8 +148,11 @@ namespace AppleTvShell.Tests
                     {
                         this.received.Add(new KeyValuePair<string, string>(parts[parts.Length - 1], withBox ? parts[1] : null));
                     }
-                    byte[] reply = Encoding.UTF8.GetBytes(StringTable.GetString723() + "|" + parts[0] + "|" + StringTable.GetString365());
-                    this.socket.Send(reply, reply.Length, from);
+                    foreach (string answer in this.Answer(parts[0], parts[parts.Length - 1]))
+                    {
+                        byte[] reply = Encoding.UTF8.GetBytes(answer);
+                        this.socket.Send(reply, reply.Length, from);
+                    }
                 }
             }
             catch (Exception)
