@@ -30,17 +30,14 @@ namespace Crestron.RAD.Common.Enums
 
     public enum CommonCommandGroupType
     {
-        Unknown
     }
 
     public enum MediaServiceStates
     {
-        Unknown
     }
 
     public enum MediaServiceSubscriptionStates
     {
-        Unknown
     }
 }
 
@@ -71,16 +68,6 @@ namespace Crestron.RAD.Common.Interfaces
         string Id { get; }
 
         string FriendlyName { get; }
-
-        bool IsSelectable { get; }
-
-        bool IsBranded { get; }
-
-        MediaServiceStates State { get; }
-
-        MediaServiceSubscriptionStates SubscriptionStatus { get; }
-
-        List<IMediaServiceSupportedFeature> SupportedFeatures { get; }
     }
 }
 
@@ -110,13 +97,7 @@ namespace Crestron.RAD.Common.BasicDriver
     {
         public ValidatedRxData(bool ready, object data)
         {
-            this.Ready = ready;
-            this.Data = data;
         }
-
-        public bool Ready { get; private set; }
-
-        public object Data { get; private set; }
     }
 }
 
@@ -124,13 +105,9 @@ namespace Crestron.RAD.Common.Transports
 {
     public interface ISerialTransport
     {
-        bool IsConnected { get; }
-
         void Start();
 
         void Stop();
-
-        void SendMethod(string message, object[] paramaters);
     }
 
     public abstract class ATransportDriver : ISerialTransport
@@ -185,14 +162,8 @@ namespace Crestron.RAD.DeviceTypes.CableBox
     {
         protected ACableBoxProtocol(ISerialTransport transportDriver, byte id)
         {
-            this.Transport = transportDriver;
-            this.Id = id;
             this.ValidatedData = new DataValidation();
         }
-
-        public ISerialTransport Transport { get; private set; }
-
-        public byte Id { get; private set; }
 
         public ResponseValidation ResponseValidation { get; set; }
 

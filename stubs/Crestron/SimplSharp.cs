@@ -15,15 +15,12 @@ namespace Crestron.SimplSharp
 
     public enum ConsoleAccessLevelEnum
     {
-        AccessAdministrator,
-        AccessOperator,
         AccessProgrammer
     }
 
     public enum EthernetAdapterType
     {
-        EthernetLANAdapter,
-        EthernetCSAdapter
+        EthernetLANAdapter
     }
 
     /// <summary>The processor's console: it keeps the commands registered with it and runs typed lines.</summary>
