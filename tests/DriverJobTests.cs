@@ -31,11 +31,6 @@ namespace AppleTvShell.Tests
             Harness.Reset();
         }
 
-        private static string Key(string key, string action)
-        {
-            return StringTable.GetString246() + key + action;
-        }
-
         [Fact]
         public void StartRegistersTheRouteTheConsoleCommandsAndTheResponder()
         {
@@ -58,16 +53,16 @@ namespace AppleTvShell.Tests
             string up = StringTable.GetString249();
             driver.ArrowKey(ArrowDirections.Up);
             Thread.Sleep(500);
-            Assert.Equal(0, this.box.Count(Key(up, StringTable.GetString245())));
+            Assert.Equal(0, this.box.Count(Harness.Key(up, StringTable.GetString245())));
 
             Licence.Grant();
             driver.ArrowKey(ArrowDirections.Up);
-            this.box.WaitFor(Key(up, StringTable.GetString245()));
+            this.box.WaitFor(Harness.Key(up, StringTable.GetString245()));
             driver.PressArrowKey(ArrowDirections.Up);
             driver.PressArrowKey(ArrowDirections.Up);
             driver.ReleaseArrowKey();
-            this.box.WaitFor(Key(up, StringTable.GetString248()));
-            Assert.Equal(1, this.box.Count(Key(up, StringTable.GetString247())));
+            this.box.WaitFor(Harness.Key(up, StringTable.GetString248()));
+            Assert.Equal(1, this.box.Count(Harness.Key(up, StringTable.GetString247())));
             driver.Dispose();
         }
 
@@ -85,7 +80,7 @@ namespace AppleTvShell.Tests
             driver.Clear();
             driver.Enter();
             // With the digit dropped, Enter selects instead of tuning.
-            this.box.WaitFor(Key(StringTable.GetString232(), StringTable.GetString245()));
+            this.box.WaitFor(Harness.Key(StringTable.GetString232(), StringTable.GetString245()));
             Assert.Equal(0, this.box.Count(StringTable.GetString241() + "3"));
             driver.Dispose();
         }
@@ -207,7 +202,7 @@ namespace AppleTvShell.Tests
             Assert.Contains("not licensed", LicenseGateway.GetLicenseStatus());
             driver.ArrowKey(ArrowDirections.Down);
             Thread.Sleep(500);
-            Assert.Equal(0, this.box.Count(Key(StringTable.GetString250(), StringTable.GetString245())));
+            Assert.Equal(0, this.box.Count(Harness.Key(StringTable.GetString250(), StringTable.GetString245())));
             driver.Dispose();
         }
     }

@@ -53,12 +53,12 @@ namespace AppleTvShell.Tests
             this.driver.PressArrowKey(ArrowDirections.Up);
             this.driver.PressChannelUp();
             this.driver.ReleaseChannel();
-            string up = StringTable.GetString246() + StringTable.GetString249();
-            string channel = StringTable.GetString246() + StringTable.GetString236();
-            this.box.WaitFor(channel + StringTable.GetString248());
+            string up = StringTable.GetString249();
+            string channel = StringTable.GetString236();
+            this.box.WaitFor(Harness.Key(channel, StringTable.GetString248()));
             List<string> sent = this.box.Received.ConvertAll(entry => entry.Key);
             sent.RemoveAll(command => command == StringTable.GetString131());
-            Assert.Equal(new[] { up + StringTable.GetString247(), up + StringTable.GetString248(), channel + StringTable.GetString247(), channel + StringTable.GetString248() }, sent);
+            Assert.Equal(new[] { Harness.Key(up, StringTable.GetString247()), Harness.Key(up, StringTable.GetString248()), Harness.Key(channel, StringTable.GetString247()), Harness.Key(channel, StringTable.GetString248()) }, sent);
         }
 
         [Fact]

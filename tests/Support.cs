@@ -77,6 +77,12 @@ namespace AppleTvShell.Tests
             return AskBridge(StringTable.GetString586() + "|x|" + VoiceRoute.AppleTvPort + "|y|" + boxId);
         }
 
+        /// <summary>The command that sends a key with its action (tap, press or release).</summary>
+        internal static string Key(string key, string action)
+        {
+            return StringTable.GetString246() + key + action;
+        }
+
         internal static string Console(string line)
         {
             string reply = null;
