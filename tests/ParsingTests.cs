@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using TextResources;
@@ -41,6 +44,15 @@ namespace AppleTvShell.Tests
             Assert.Equal("k=", LoungePairing.BuildQueryString("k", null));
             Assert.Equal("http://box.local:8008/apps" + StringTable.GetString991(), LoungePairing.BuildBaseUrl("http://box.local:8008/dd.xml", "http://box.local:8008/apps/"));
             Assert.Equal(("http://box.local:8008" + StringTable.GetString990()).TrimEnd('/') + StringTable.GetString991(), LoungePairing.BuildBaseUrl("http://box.local:8008/dd.xml", string.Empty));
+        }
+
+        [Fact]
+        public void AScreenIsPairedByItsStateAndADisconnectedStateWins()
+        {
+            LoungePairing.ScreenStatus status = new LoungePairing.ScreenStatus { ScreenName = "Living room", State = StringTable.GetString546() };
+            Assert.Equal(StringTable.GetString981(), LoungePairing.DescribeScreenStatus(status));
+            status.State = StringTable.GetString1111();
+            Assert.Equal(StringTable.GetString979(), LoungePairing.DescribeScreenStatus(status));
         }
 
         [Fact]
@@ -158,6 +170,58 @@ namespace AppleTvShell.Tests
                 Assert.True(WebClientHelper.TrySendWithFallback(StringTable.GetString174(), url, null, null, null, null, 5, false, out status, out body, out error));
                 Assert.Equal(answered, WebClientHelper.GetAccessToken());
                 Assert.Equal(3, connections);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void ASelfSignedServerAnswersWhenCertificateErrorsAreIgnored()
+        {
+            X509Certificate2 certificate = new CertificateRequest("CN=processor", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    try
+                    {
+                        using (TcpClient client = listener.AcceptTcpClient())
+                        using (SslStream stream = new SslStream(client.GetStream()))
+                        {
+                            stream.AuthenticateAsServer(certificate);
+                            byte[] buffer = new byte[4096];
+                            string request = string.Empty;
+                            int read;
+                            // A client that refused the certificate closes without a request.
+                            while (!request.Contains("\r\n\r\n") && (read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                            {
+                                request += Encoding.ASCII.GetString(buffer, 0, read);
+                            }
+                            byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 5\r\nConnection: close\r\n\r\nrooms");
+                            stream.Write(answer, 0, answer.Length);
+                        }
+                    }
+                    catch (SocketException)
+                    {
+                        return;
+                    }
+                    catch (Exception)
+                    {
+                        // Writing to a client that has gone.
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                int status;
+                string body, error;
+                Assert.True(WebClientHelper.TrySendWithFallback(StringTable.GetString174(), "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/", null, null, null, null, 5, true, out status, out body, out error));
+                Assert.Equal(200, status);
+                Assert.Equal("rooms", body);
             }
             finally
             {

@@ -71,14 +71,19 @@ namespace AppleTvShell.Tests
             string folder = "store-" + Guid.NewGuid().ToString("N");
             string copy = CachedFileStore.ResolveCachedCopy(folder, "a.txt", shipped);
             Assert.Equal("default", CachedFileStore.ReadAllText(copy));
-            Assert.Contains(shipped, CachedFileStore.ReadAllText(folder + StringTable.GetString115()));
+            Assert.Contains(copy, CachedFileStore.ReadAllText(folder + StringTable.GetString115()));
             CachedFileStore.DeleteIfExists(copy);
             Assert.False(CachedFileStore.Exists(CachedFileStore.ResolveCachedCopy(folder, "a.txt", shipped)));
+            // Another target in the folder still gets the same shipped default.
+            Assert.Equal("default", CachedFileStore.ReadAllText(CachedFileStore.ResolveCachedCopy(folder, "b.txt", shipped)));
 
-            // A receipt from an earlier run, in other casing and line endings, still names the shipped file.
+            // A receipt from an earlier run, in other casing and line endings, names the default shipped file.
             string earlier = "store-" + Guid.NewGuid().ToString("N");
-            CachedFileStore.WriteAllText(earlier + StringTable.GetString115(), "other\r\n" + shipped.ToUpperInvariant() + "\r\n");
-            Assert.False(CachedFileStore.Exists(CachedFileStore.ResolveCachedCopy(earlier, "a.txt", shipped)));
+            string relative = Guid.NewGuid().ToString("N") + ".txt";
+            CachedFileStore.WriteAllText(StringTable.GetString114() + relative, "default");
+            CachedFileStore.WriteAllText(earlier + StringTable.GetString115(), "other\r\n" + (StringTable.GetString114() + relative).ToUpperInvariant() + "\r\n");
+            Assert.False(CachedFileStore.Exists(CachedFileStore.ResolveCachedCopy(earlier, relative)));
+            CachedFileStore.DeleteIfExists(StringTable.GetString114() + relative);
         }
 
         [Fact]

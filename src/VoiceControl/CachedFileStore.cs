@@ -40,16 +40,17 @@ namespace VoiceControl
 					{
 						string receipt = folder + StringTable.GetString115();
 						string rest = ReadAllText(receipt) ?? string.Empty;
-						// A receipt line names the shipped file, not the target, so one shipped
-						// file copied to any target counts as already copied.
-						if (!Fold(rest, ship))
+						// A receipt line names the target, so each target gets its default once. A
+						// line from an earlier run names the shipped file, which stands for the
+						// target only when the default shipped path is used.
+						if (!Fold(rest, data) && !(shipped == null && Fold(rest, ship)))
 						{
 							EnsureDirectory(data);
 							File.Copy(ship, data);
 							// The receipt is rewritten whole with the new line added, and only
 							// after the copy worked, so a failed copy is tried again on the next
 							// run.
-							WriteAllText(receipt, rest + ship + StringTable.GetString89());
+							WriteAllText(receipt, rest + data + StringTable.GetString89());
 							convey = StringTable.GetString116() + ship + StringTable.GetString117() + data;
 						}
 					}

@@ -624,7 +624,7 @@ namespace VoiceControl {
             internal string State;
 
             internal bool IsPaired {
-                get { return ScreenName == StringTable.GetString546(); }
+                get { return string.Equals(this.State, StringTable.GetString546(), StringComparison.OrdinalIgnoreCase); }
             }
 
             internal bool IsDisconnected {
@@ -780,7 +780,9 @@ namespace VoiceControl {
         }
 
         internal static void SaveChannels(IEnumerable<string> lines) {
-            WriteChannelIndex(lines, true);
+            lock (SyncRoot) {
+                WriteChannelIndex(lines, true);
+            }
         }
 
         internal static void WriteChannelIndex(IEnumerable<string> lines, bool preferDefault) {
