@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Security;
@@ -139,15 +140,7 @@ namespace AppleTvShell.Tests
                             {
                                 continue;
                             }
-                            NetworkStream stream = client.GetStream();
-                            byte[] buffer = new byte[4096];
-                            string request = string.Empty;
-                            while (!request.Contains("\r\n\r\n"))
-                            {
-                                request += Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length));
-                            }
-                            byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nContent-Length: 7\r\nConnection: close\r\n\r\nmissing");
-                            stream.Write(answer, 0, answer.Length);
+                            Answer(client.GetStream(), "HTTP/1.1 404 Not Found\r\nContent-Length: 7\r\nConnection: close\r\n\r\nmissing");
                         }
                     }
                 }
@@ -193,16 +186,7 @@ namespace AppleTvShell.Tests
                         using (SslStream stream = new SslStream(client.GetStream()))
                         {
                             stream.AuthenticateAsServer(certificate);
-                            byte[] buffer = new byte[4096];
-                            string request = string.Empty;
-                            int read;
-                            // A client that refused the certificate closes without a request.
-                            while (!request.Contains("\r\n\r\n") && (read = stream.Read(buffer, 0, buffer.Length)) > 0)
-                            {
-                                request += Encoding.ASCII.GetString(buffer, 0, read);
-                            }
-                            byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 5\r\nConnection: close\r\n\r\nrooms");
-                            stream.Write(answer, 0, answer.Length);
+                            Answer(stream, "HTTP/1.1 200 OK\r\nContent-Length: 5\r\nConnection: close\r\n\r\nrooms");
                         }
                     }
                     catch (SocketException)
@@ -227,6 +211,20 @@ namespace AppleTvShell.Tests
             {
                 listener.Stop();
             }
+        }
+
+        /// <summary>Reads a request's headers, then writes the answer; a client that closes without a request ends the reading.</summary>
+        private static void Answer(Stream stream, string response)
+        {
+            byte[] buffer = new byte[4096];
+            string request = string.Empty;
+            int read;
+            while (!request.Contains("\r\n\r\n") && (read = stream.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                request += Encoding.ASCII.GetString(buffer, 0, read);
+            }
+            byte[] answer = Encoding.ASCII.GetBytes(response);
+            stream.Write(answer, 0, answer.Length);
         }
 
         private static ScheduleService.ScheduleEntry Entry(string show, int startMinutes, int endMinutes)
