@@ -37,11 +37,11 @@ namespace VoiceControl
             {
                 // When full at 300, expired entries are dropped first; if still full the whole
                 // cache is cleared rather than evicting selectively.
-                if (entries.Count >= 300)
+                if (entries.Count >= MaxEntries)
                 {
                     foreach (string key in entries.Where(entry => entry.Value.Expiry <= now).Select(entry => entry.Key).ToList())
                         entries.Remove(key);
-                    if (entries.Count >= 300)
+                    if (entries.Count >= MaxEntries)
                         entries.Clear();
                 }
                 entries[input] = new CacheEntry()

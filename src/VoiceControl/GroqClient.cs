@@ -34,7 +34,7 @@ namespace VoiceControl
             int status;
             string body;
             // The upload timeout is fixed at 15 seconds regardless of the caller.
-            if (!Send(StringTable.GetString482(), StringTable.GetString483(), apiKey, StringTable.GetString484() + boundary, BuildMultipartBody(audio, boundary, model, prompt), 15, out status, out body, out error))
+            if (!Send(StringTable.GetString482(), StringTable.GetString483(), apiKey, StringTable.GetString484() + boundary, BuildMultipartBody(audio, boundary, model, prompt), TimeoutSeconds, out status, out body, out error))
                 return null;
             if (status != 200)
             {
@@ -52,7 +52,7 @@ namespace VoiceControl
         {
             int status;
             string body;
-            if (!Send(StringTable.GetString174(), StringTable.GetString486(), apiKey, null, null, 15, out status, out body, out message))
+            if (!Send(StringTable.GetString174(), StringTable.GetString486(), apiKey, null, null, TimeoutSeconds, out status, out body, out message))
                 return 0;
             // Status 0 with the transport error in message means no HTTP response at all;
             // otherwise the HTTP status is returned.

@@ -57,7 +57,7 @@ namespace VoiceControl
                     // An empty value silently restores the default profile sequence; a bad
                     // non-empty one is logged first.
                     if (text.Length != 0)
-                        AppLog.Error(StringTable.GetString551() + 20.ToString() + StringTable.GetString552() + StringTable.GetString553().ToUpperInvariant());
+                        AppLog.Error(StringTable.GetString551() + MaxProfileSteps.ToString() + StringTable.GetString552() + StringTable.GetString553().ToUpperInvariant());
                     str2 = StringTable.GetString553();
                 }
                 netflix.Profile = str2;
@@ -81,7 +81,7 @@ namespace VoiceControl
             }, StringSplitOptions.RemoveEmptyEntries);
             // Accepts 1 to 20 steps split on comma, space or semicolon; two words are mapped to
             // one step name, and any other unknown step rejects the whole list.
-            if (strArray.Length == 0 || strArray.Length > 20)
+            if (strArray.Length == 0 || strArray.Length > MaxProfileSteps)
                 return null;
             for (int index = 0; index < strArray.Length; ++index)
             {
@@ -103,10 +103,10 @@ namespace VoiceControl
             double result;
             // Values outside 0 to 30 seconds, or unparsable, fall back to the default; e.g. "2.25"
             // gives 2250 ms.
-            if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out result) || double.IsNaN(result) || result < 0.0 || result > 30.0)
+            if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out result) || double.IsNaN(result) || result < 0.0 || result > MaxWaitSeconds)
             {
                 if (settingName != null)
-                    AppLog.Error(StringTable.GetString562() + settingName + StringTable.GetString563() + 30.ToString() + StringTable.GetString564() + (defaultMs / 1000.0).ToString(CultureInfo.InvariantCulture));
+                    AppLog.Error(StringTable.GetString562() + settingName + StringTable.GetString563() + MaxWaitSeconds.ToString() + StringTable.GetString564() + (defaultMs / 1000.0).ToString(CultureInfo.InvariantCulture));
                 return defaultMs;
             }
             return (int)Math.Round(result * 1000.0);

@@ -58,12 +58,12 @@ namespace VoiceControl
             // If no packet is a valid frame the input is returned unpadded.
             if (!packets.Any(packet => OggOpusWriter.GetFrameSamples(packet) > 0))
                 return packets;
-            List<byte[]> list = new List<byte[]>(packets.Count + (leadMs + tailMs) / 20);
+            List<byte[]> list = new List<byte[]>(packets.Count + (leadMs + tailMs) / FrameMs);
             // One silence frame per 20 ms of padding, rounded up; e.g. 50 ms adds 3 frames.
-            for (int index = 0; index < leadMs; index += 20)
+            for (int index = 0; index < leadMs; index += FrameMs)
                 list.Add(OggOpusWriter.SilenceFrame);
             list.AddRange(packets);
-            for (int index = 0; index < tailMs; index += 20)
+            for (int index = 0; index < tailMs; index += FrameMs)
                 list.Add(OggOpusWriter.SilenceFrame);
             return list;
         }
@@ -118,7 +118,7 @@ namespace VoiceControl
             Encoding.ASCII.GetBytes(StringTable.GetString578(), 0, 4, buffer, 0);
             buffer[5] = headerType;
             OggOpusWriter.WriteLittleEndian(buffer, 6, (ulong)granule, 8);
-            OggOpusWriter.WriteLittleEndian(buffer, 14, 51388454UL, 4);
+            OggOpusWriter.WriteLittleEndian(buffer, 14, StreamSerial, 4);
             OggOpusWriter.WriteLittleEndian(buffer, 18, sequence, 4);
             buffer[26] = (byte)num1;
             for (int index = 0; index < num1 - 1; ++index)

@@ -122,27 +122,27 @@ namespace VoiceControl
 
 			VoiceRoute.Box target = r.Target;
 			// With no target the default port 46320 is used and no box id goes in the header.
-			var port = target == null ? 46320 : target.Port;
+			var port = target == null ? VoiceRouteBridge.AppleTvPort : target.Port;
 			var boxId = target == null ? null : target.Id;
-			var label = port == 46330 ? StringTable.GetString714() : StringTable.GetString713();
+			var label = port == VoiceRouteBridge.ShieldPort ? StringTable.GetString714() : StringTable.GetString713();
 
 			if (SendToPort(cmd, port, boxId, out resp))
 			{
-				if (port == 46320) VoiceRoute.NoteAppleTvAnswered();
+				if (port == VoiceRouteBridge.AppleTvPort) VoiceRoute.NoteAppleTvAnswered();
 				LogPath(r, label + StringTable.GetString715() + port + (boxId == null ? string.Empty : StringTable.GetString716() + boxId + StringTable.GetString176()));
 				return Report(cmd, resp, Tuned(resp));
 			}
 
 			// The console is only tried for the default port with no box id, and only a reply Live
 			// accepts counts.
-			if (port == 46320 && boxId == null && SendConsole(StringTable.GetString717() + cmd, out resp) && Live(resp))
+			if (port == VoiceRouteBridge.AppleTvPort && boxId == null && SendConsole(StringTable.GetString717() + cmd, out resp) && Live(resp))
 			{
 				VoiceRoute.NoteAppleTvAnswered();
 				LogPath(r, StringTable.GetString718());
 				return Report(cmd, resp, Tuned(resp));
 			}
 
-			if (target == null && VoiceRoute.MayLookForShield && SendToPort(StringTable.GetString711(), 46330, null, out var probe) && Tuned(probe))
+			if (target == null && VoiceRoute.MayLookForShield && SendToPort(StringTable.GetString711(), VoiceRouteBridge.ShieldPort, null, out var probe) && Tuned(probe))
 			{
 				VoiceRoute.OnShieldFound();
 				// Recursion ends because OnShieldFound is expected to set a target, after which

@@ -133,11 +133,11 @@ namespace Crestron.RAD.Drivers.CableBoxes
                 if (this.outbound == null) this.outbound = new UdpClient();
                 // Voice frames always go to fixed port 46310 on the bridge; replies are received
                 // on DriverPorts.FallbackPorts.
-                this.bridge = new System.Net.IPEndPoint(address, 46310);
+                this.bridge = new System.Net.IPEndPoint(address, DriverPorts.BasePort);
             }
 
             StartListeners();
-            ErrorLog.Notice(StringTable.GetString655() + address + StringTable.GetString656() + 46310 + StringTable.GetString279() + realSecrets + StringTable.GetString657());
+            ErrorLog.Notice(StringTable.GetString655() + address + StringTable.GetString656() + DriverPorts.BasePort + StringTable.GetString279() + realSecrets + StringTable.GetString657());
         }
 
         /// <summary>Whether the voice listeners have been started.</summary>
