@@ -158,10 +158,10 @@ namespace AppleTvShell.Tests
                 Assert.Equal(404, status);
                 Assert.Equal("missing", body);
                 Assert.Equal(2, connections);
-                string answered = WebClientHelper.GetAccessToken();
+                string answered = WebClientHelper.GetWinningTransport();
 
                 Assert.True(WebClientHelper.TrySendWithFallback(StringTable.GetString174(), url, null, null, null, null, 5, false, out status, out body, out error));
-                Assert.Equal(answered, WebClientHelper.GetAccessToken());
+                Assert.Equal(answered, WebClientHelper.GetWinningTransport());
                 Assert.Equal(3, connections);
             }
             finally

@@ -99,13 +99,13 @@ namespace AppleTvShell.Tests
             RoomFinder.FoundItems none = new RoomFinder.FoundItems();
             RoomFinder.FoundItems kitchen = new RoomFinder.FoundItems();
             kitchen.FoundIds.Add(30);
-            string endpoint;
-            Assert.Equal("Den", VoiceBridge.FindSingleRoom(Rooms(Room(1001, "Basic", true), Room(2, "Den", true), Room(3, "Kitchen", false)), none, null, out endpoint).Name);
-            Assert.Null(VoiceBridge.FindSingleRoom(Rooms(Room(1001, "Basic", true), Room(2, "Den", false)), none, null, out endpoint));
-            Assert.Equal(StringTable.GetString621(), endpoint);
-            Assert.Equal("Kitchen", VoiceBridge.FindSingleRoom(Rooms(Room(2, "Den", true), Room(3, "Kitchen", true)), kitchen, null, out endpoint).Name);
-            Assert.Null(VoiceBridge.FindSingleRoom(Rooms(Room(2, "Den", true), Room(3, "Kitchen", true)), none, null, out endpoint));
-            Assert.Equal(StringTable.GetString622() + "Den, Kitchen" + StringTable.GetString623(), endpoint);
+            string problem;
+            Assert.Equal("Den", VoiceBridge.FindSingleRoom(Rooms(Room(1001, "Basic", true), Room(2, "Den", true), Room(3, "Kitchen", false)), none, null, out problem).Name);
+            Assert.Null(VoiceBridge.FindSingleRoom(Rooms(Room(1001, "Basic", true), Room(2, "Den", false)), none, null, out problem));
+            Assert.Equal(StringTable.GetString621(), problem);
+            Assert.Equal("Kitchen", VoiceBridge.FindSingleRoom(Rooms(Room(2, "Den", true), Room(3, "Kitchen", true)), kitchen, null, out problem).Name);
+            Assert.Null(VoiceBridge.FindSingleRoom(Rooms(Room(2, "Den", true), Room(3, "Kitchen", true)), none, null, out problem));
+            Assert.Equal(StringTable.GetString622() + "Den, Kitchen" + StringTable.GetString623(), problem);
         }
 
         private static VoiceBridge.MediaRoom Room(int id, string name, bool on)

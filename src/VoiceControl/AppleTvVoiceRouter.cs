@@ -10,14 +10,14 @@ namespace VoiceControl
 
 	using TextResources;
 
-    /// <summary>Hosts and ports the driver dials.</summary>
+    /// <summary>Ports the driver dials, and the secrets that sign the PC bridge's replies.</summary>
     internal static class DriverPorts
     {
         internal const int BasePort = 46310;
 
         internal const int ServicePort = 46320;
 
-        internal static readonly string[] Hosts = new string[] { StringTable.GetString263() };
+        internal static readonly string[] BridgeSecrets = new string[] { StringTable.GetString263() };
 
         internal static readonly int[] FallbackPorts = new int[] { 46311, 46312 };
     }

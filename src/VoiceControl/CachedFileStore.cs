@@ -23,59 +23,59 @@ namespace VoiceControl
 
 		//The path a file is read from. The first time a path is asked for and nothing is there yet, the shipped default is
 		//copied in - once only: a receipt in the folder remembers what was copied, so a file deleted later is not brought back.
-		static readonly HashSet<string> Devices = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+		static readonly HashSet<string> ResolvedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		internal static string ResolveCachedCopy(string folder, string relative, string shipped = null)
 		{
-			string data   = folder + StringTable.GetString88() + relative;
-			string ship   = shipped ?? StringTable.GetString114() + relative;
-			string convey = null;
-			lock (Devices)
+			string target  = folder + StringTable.GetString88() + relative;
+			string source  = shipped ?? StringTable.GetString114() + relative;
+			string message = null;
+			lock (ResolvedPaths)
 			{
 				// Only the first request for a path in this process may copy a default in; later
 				// calls return the path without touching the disk.
-				if (!Devices.Add(data)) return data;
+				if (!ResolvedPaths.Add(target)) return target;
 				try
 				{
-					if (!File.Exists(data) && File.Exists(ship))
+					if (!File.Exists(target) && File.Exists(source))
 					{
 						string receipt = folder + StringTable.GetString115();
-						string rest = ReadAllText(receipt) ?? string.Empty;
+						string listed = ReadAllText(receipt) ?? string.Empty;
 						// A receipt line names the target, so each target gets its default once. A
 						// line from an earlier run names the shipped file, which stands for the
 						// target only when the default shipped path is used.
-						if (!Fold(rest, data) && !(shipped == null && Fold(rest, ship)))
+						if (!HasLine(listed, target) && !(shipped == null && HasLine(listed, source)))
 						{
-							EnsureDirectory(data);
-							File.Copy(ship, data);
+							EnsureDirectory(target);
+							File.Copy(source, target);
 							// The receipt is rewritten whole with the new line added, and only
 							// after the copy worked, so a failed copy is tried again on the next
 							// run.
-							WriteAllText(receipt, rest + data + StringTable.GetString89());
-							convey = StringTable.GetString116() + ship + StringTable.GetString117() + data;
+							WriteAllText(receipt, listed + target + StringTable.GetString89());
+							message = StringTable.GetString116() + source + StringTable.GetString117() + target;
 						}
 					}
 				}
 				catch (Exception x)
 				{
-					convey = StringTable.GetString118() + ship + StringTable.GetString117() + data + StringTable.GetString4() + x.Message;
+					message = StringTable.GetString118() + source + StringTable.GetString117() + target + StringTable.GetString4() + x.Message;
 				}
 			}
 			// The sink is read once into a local, and called outside the lock, so a slow or
 			// throwing listener never blocks other path lookups.
 			Action<string> notice = MessageSink;
-			if (convey != null && notice != null)
-				try { notice(convey); } catch (Exception) { }
-			return data;
+			if (message != null && notice != null)
+				try { notice(message); } catch (Exception) { }
+			return target;
 		}
 
 		/// <summary>
 		/// Lines are trimmed and compared ignoring case, so a receipt written with other line
 		/// endings or casing still matches.
 		/// </summary>
-		static bool Fold(string rest, string relative)
+		static bool HasLine(string text, string wanted)
 		{
-			foreach (string line in rest.Split('\n'))
-				if (string.Equals(line.Trim(), relative, StringComparison.OrdinalIgnoreCase)) return true;
+			foreach (string line in text.Split('\n'))
+				if (string.Equals(line.Trim(), wanted, StringComparison.OrdinalIgnoreCase)) return true;
 			return false;
 		}
 

@@ -4,11 +4,11 @@ namespace VoiceControl
 {
 	internal static class EndpointList
 	{
-		/// <summary>Fallback hosts, or none when <paramref name="localOnly"/> is set.</summary>
-		internal static string[] GetFallbackHosts(bool localOnly)
+		/// <summary>Fallback app lines, or none when <paramref name="shield"/> is set.</summary>
+		internal static string[] GetFallbackApps(bool shield)
 		{
-			// Three fallback hosts normally, and an empty array when only local hosts are wanted.
-			if (!localOnly)
+			// Three fallback apps normally, and an empty array for a Shield.
+			if (!shield)
 			{
 				return new[] { StringTable.GetString637(), StringTable.GetString638(), StringTable.GetString639() };
 			}

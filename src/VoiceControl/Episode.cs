@@ -56,15 +56,15 @@ namespace VoiceControl
 				var now = DateTime.Now; // schedule dates are local
 				var cur = new List<ScheduleEntry>();
 				// Get appends to cur only on success, so a failed fetch leaves cur as it was.
-				var all = Get(now, cur);
+				var fetched = Get(now, cur);
 				// Before 5am the previous day's late shows may still be airing
-				if (all && now.Hour < FreshHours) Get(now.AddDays(-1), cur);
+				if (fetched && now.Hour < FreshHours) Get(now.AddDays(-1), cur);
 				// A failed fetch keeps the previous cache rather than emptying it; a success of
 				// the previous day alone is not stored.
-				if (all) _cache = cur;
+				if (fetched) _cache = cur;
 
 				// Refresh after the retry interval, but never later than local midnight
-				var next = DateTime.UtcNow.AddMinutes(all ? RetryLongMinutes : RetryShortMinutes);
+				var next = DateTime.UtcNow.AddMinutes(fetched ? RetryLongMinutes : RetryShortMinutes);
 				// Local midnight of today in UTC, so a new day's schedule is fetched soon after
 				// the date changes.
 				var midnight = now.Date.AddDays(1).ToUniversalTime();
@@ -78,14 +78,14 @@ namespace VoiceControl
 		private static bool Get(DateTime now, List<ScheduleEntry> cur)
 		{
 			var url = Schedule + now.ToString(StringTable.GetString79(), CultureInfo.InvariantCulture);
-			if (!WebClientHelper.TrySendWithFallback(StringTable.GetString174(), url, null, null, null, null, 5, false, out var n, out var body, out var err)) { AppLog.Info(StringTable.GetString694() + err); return false; }
+			if (!WebClientHelper.TrySendWithFallback(StringTable.GetString174(), url, null, null, null, null, 5, false, out var status, out var body, out var err)) { AppLog.Info(StringTable.GetString694() + err); return false; }
 
 			// A non-200 reply and an unparsable body are logged and treated alike as failure.
-			var r = n == (int) HttpStatusCode.OK ? ParseEpisodes(body) : null;
-			if (r == null) { AppLog.Info(StringTable.GetString695() + n + StringTable.GetString696()); return false; }
+			var entries = status == (int) HttpStatusCode.OK ? ParseEpisodes(body) : null;
+			if (entries == null) { AppLog.Info(StringTable.GetString695() + status + StringTable.GetString696()); return false; }
 
-			cur.AddRange(r);
-			AppLog.Info(StringTable.GetString694() + r.Count + StringTable.GetString697() + now.ToString(StringTable.GetString79(), CultureInfo.InvariantCulture));
+			cur.AddRange(entries);
+			AppLog.Info(StringTable.GetString694() + entries.Count + StringTable.GetString697() + now.ToString(StringTable.GetString79(), CultureInfo.InvariantCulture));
 			return true;
 		}
 

@@ -16,16 +16,16 @@ namespace VoiceControl
         private const int TimeoutSeconds = 15;
 
         /// <summary>
-        /// The path segment depends on whether the current route is a Shield device.
+        /// The transcription prompt depends on whether the current route is a Shield device.
         /// </summary>
-        internal static string GetEndpoint()
+        internal static string GetTranscriptionPrompt()
         {
             return StringTable.GetString475() + (VoiceRouteBridge.CurrentIsShield() ? StringTable.GetString477() : StringTable.GetString476()) + StringTable.GetString478();
         }
 
         internal static string TranscribeAudio(byte[] audio, string apiKey, out string error)
         {
-            return TranscribeAudio(audio, apiKey, StringTable.GetString479(), GetEndpoint(), out error);
+            return TranscribeAudio(audio, apiKey, StringTable.GetString479(), GetTranscriptionPrompt(), out error);
         }
 
         internal static string TranscribeAudio(byte[] audio, string apiKey, string model, string prompt, out string error)
@@ -56,7 +56,7 @@ namespace VoiceControl
                 return 0;
             // Status 0 with the transport error in message means no HTTP response at all;
             // otherwise the HTTP status is returned.
-            message = status == 200 ? StringTable.GetString487() + WebClientHelper.GetAccessToken() + StringTable.GetString20() : DescribeError(status, body);
+            message = status == 200 ? StringTable.GetString487() + WebClientHelper.GetWinningTransport() + StringTable.GetString20() : DescribeError(status, body);
             return status;
         }
 

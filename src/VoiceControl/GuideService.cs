@@ -64,7 +64,7 @@ namespace VoiceControl
 
         private sealed class ChannelProgramPair
         {
-            internal string ChannelKey;
+            internal string Region;
 
             internal ScheduleService.ScheduleEntry Entry;
         }
@@ -114,7 +114,7 @@ namespace VoiceControl
                 List<ScheduleService.ScheduleEntry> result = new List<ScheduleService.ScheduleEntry>(nationalPrograms);
                 foreach (ChannelProgramPair pair in regionalPrograms)
                 {
-                    if (MatchesAny(pair.ChannelKey, sourceTerms))
+                    if (MatchesAny(pair.Region, sourceTerms))
                     {
                         result.Add(pair.Entry);
                     }
@@ -285,7 +285,7 @@ namespace VoiceControl
                 AddPrograms(programs, match.Groups[1].Value.ToUpperInvariant(), channel, now, null);
                 foreach (ScheduleService.ScheduleEntry program in programs)
                 {
-                    result.Add(new ChannelProgramPair { ChannelKey = region, Entry = program });
+                    result.Add(new ChannelProgramPair { Region = region, Entry = program });
                 }
             }
 
@@ -417,7 +417,7 @@ namespace VoiceControl
             {
                 foreach (ChannelProgramPair pair in regionalPrograms)
                 {
-                    if (MatchesAny(pair.ChannelKey, sourceTerms) && !networks.Contains(pair.Entry.NetworkName))
+                    if (MatchesAny(pair.Region, sourceTerms) && !networks.Contains(pair.Entry.NetworkName))
                     {
                         networks.Add(pair.Entry.NetworkName);
                     }

@@ -74,10 +74,10 @@ namespace VoiceControl
 				// A code of 0 means no reply arrived, so the error text is logged instead of the
 				// code.
 				log.Append(StringTable.GetString175() + query + StringTable.GetString176() + (code != 200 && code != 0 ? StringTable.GetString178() + code.ToString() + StringTable.GetString20() : string.IsNullOrEmpty(error) ? string.Empty : StringTable.GetString177() + error + StringTable.GetString20()) + StringTable.GetString179());
-				return new ReplyResolver.ResolvedAnswer { Kind = StringTable.GetString172(), Value2 = StringTable.GetString166(), Text = StringTable.GetString180() };
+				return new ReplyResolver.ResolvedAnswer { Kind = StringTable.GetString172(), Value = StringTable.GetString166(), Text = StringTable.GetString180() };
 			}
 			log.Append(StringTable.GetString181() + match + StringTable.GetString177() + url + StringTable.GetString20());
-			return new ReplyResolver.ResolvedAnswer { Kind = StringTable.GetString182(), Value2 = url, Text = StringTable.GetString183() + url };
+			return new ReplyResolver.ResolvedAnswer { Kind = StringTable.GetString182(), Value = url, Text = StringTable.GetString183() + url };
 		}
 
 		//Artist first, then album, then track; else the first result.

@@ -44,16 +44,16 @@ namespace VoiceControl
         {
             // Matching ignores case and the stripped separators, so spelling variants map to the
             // same choice.
-            string str = ((value ?? string.Empty).ToUpperInvariant().Replace(StringTable.GetString53(), string.Empty).Replace(StringTable.GetString519(), string.Empty).Trim());
-            if (str.Length == 0 || str == StringTable.GetString520() || str == StringTable.GetString25())
+            string choice = ((value ?? string.Empty).ToUpperInvariant().Replace(StringTable.GetString53(), string.Empty).Replace(StringTable.GetString519(), string.Empty).Trim());
+            if (choice.Length == 0 || choice == StringTable.GetString520() || choice == StringTable.GetString25())
             {
                 LiveTvRouter.SetLiveTv(route, StringTable.GetString520(), false, StringTable.GetString521());
             }
-            else if (str == StringTable.GetString518() || str == StringTable.GetString522())
+            else if (choice == StringTable.GetString518() || choice == StringTable.GetString522())
             {
                 LiveTvRouter.SetLiveTv(route, StringTable.GetString518(), false, StringTable.GetString523());
             }
-            else if (str == StringTable.GetString524() || str == StringTable.GetString525() || str == StringTable.GetString526())
+            else if (choice == StringTable.GetString524() || choice == StringTable.GetString525() || choice == StringTable.GetString526())
             {
                 LiveTvRouter.SetLiveTv(route, StringTable.GetString527(), true, StringTable.GetString528());
             }

@@ -34,7 +34,7 @@ namespace VoiceControl
             // Settings change only the given route's Netflix state.
             NetflixController.NetflixState netflix = route.Netflix;
             string text = (value ?? string.Empty).Trim();
-            string str = Crestron.RAD.Drivers.CableBoxes.VoiceRoute.LiveCount > 1 ? StringTable.GetString177() + route.Name + StringTable.GetString20() : string.Empty;
+            string routeLabel = Crestron.RAD.Drivers.CableBoxes.VoiceRoute.LiveCount > 1 ? StringTable.GetString177() + route.Name + StringTable.GetString20() : string.Empty;
             if (key == StringTable.GetString535())
             {
                 string upperInvariant = text.ToUpperInvariant();
@@ -47,21 +47,21 @@ namespace VoiceControl
                         AppLog.Error(StringTable.GetString547());
                     netflix.Enabled = true;
                 }
-                AppLog.Info(StringTable.GetString548() + str + StringTable.GetString4() + (netflix.Enabled ? StringTable.GetString550() : StringTable.GetString549()));
+                AppLog.Info(StringTable.GetString548() + routeLabel + StringTable.GetString4() + (netflix.Enabled ? StringTable.GetString550() : StringTable.GetString549()));
             }
             else if (key == StringTable.GetString536())
             {
-                string str2 = NormalizeProfile(text);
-                if (str2 == null)
+                string profile = NormalizeProfile(text);
+                if (profile == null)
                 {
                     // An empty value silently restores the default profile sequence; a bad
                     // non-empty one is logged first.
                     if (text.Length != 0)
                         AppLog.Error(StringTable.GetString551() + MaxProfileSteps.ToString() + StringTable.GetString552() + StringTable.GetString553().ToUpperInvariant());
-                    str2 = StringTable.GetString553();
+                    profile = StringTable.GetString553();
                 }
-                netflix.Profile = str2;
-                AppLog.Info(StringTable.GetString548() + str + StringTable.GetString554() + str2.ToUpperInvariant());
+                netflix.Profile = profile;
+                AppLog.Info(StringTable.GetString548() + routeLabel + StringTable.GetString554() + profile.ToUpperInvariant());
             }
             else if (key == StringTable.GetString537())
                 netflix.SearchWaitMs = ParseSeconds(text, 3000, StringTable.GetString555());

@@ -39,18 +39,18 @@ namespace VoiceControl
         {
             if (packet == null || packet.Length == 0)
                 return 0;
-            int num1 = packet[0] >> 3;
-            int num2 = packet[0] & 3;
+            int config = packet[0] >> 3;
+            int countCode = packet[0] & 3;
             // The top 5 bits pick mode and frame size: configs below 12 use the SILK table, 12..15
             // hybrid, 16+ CELT.
-            double num3 = num1 < 12 ? OggOpusWriter.SilkFrameMs[num1 % 4] : (num1 < 16 ? OggOpusWriter.HybridFrameMs[num1 % 2] : OggOpusWriter.CeltFrameMs[num1 % 4]);
+            double frameMs = config < 12 ? OggOpusWriter.SilkFrameMs[config % 4] : (config < 16 ? OggOpusWriter.HybridFrameMs[config % 2] : OggOpusWriter.CeltFrameMs[config % 4]);
             // Low 2 bits give frame count: 1, 2, or for code 3 the count from the second byte's
             // low 6 bits.
-            int num4 = num2 == 0 ? 1 : (num2 == 3 && packet.Length > 1 ? packet[1] & 0x3F : 2);
-            double num5 = num3 * num4;
+            int frameCount = countCode == 0 ? 1 : (countCode == 3 && packet.Length > 1 ? packet[1] & 0x3F : 2);
+            double durationMs = frameMs * frameCount;
             // Returns samples at 48 kHz; e.g. a 20 ms frame gives 960. Durations over 120 ms or
             // zero count as invalid and return 0.
-            return num5 <= 0.0 || num5 > 120.0 ? 0 : (int)Math.Round(num5 * 48.0);
+            return durationMs <= 0.0 || durationMs > 120.0 ? 0 : (int)Math.Round(durationMs * 48.0);
         }
 
         internal static IList<byte[]> PadPackets(IList<byte[]> packets, int leadMs, int tailMs)
@@ -80,25 +80,25 @@ namespace VoiceControl
             }
             if (frames.Count == 0)
                 return null;
-            byte[] bytes = Encoding.ASCII.GetBytes(StringTable.GetString575());
-            byte[] buffer1 = new byte[19];
-            Encoding.ASCII.GetBytes(StringTable.GetString576(), 0, 8, buffer1, 0);
-            buffer1[8] = 1;
-            buffer1[9] = 1;
+            byte[] vendor = Encoding.ASCII.GetBytes(StringTable.GetString575());
+            byte[] idHeader = new byte[19];
+            Encoding.ASCII.GetBytes(StringTable.GetString576(), 0, 8, idHeader, 0);
+            idHeader[8] = 1;
+            idHeader[9] = 1;
             // Pre-skip of 312 samples and 48000 Hz input rate, little-endian as the header
             // requires.
-            OggOpusWriter.WriteLittleEndian(buffer1, 10, 312UL, 2);
-            OggOpusWriter.WriteLittleEndian(buffer1, 12, 48000UL, 4);
-            byte[] buffer2 = new byte[12 + bytes.Length + 4];
-            Encoding.ASCII.GetBytes(StringTable.GetString577(), 0, 8, buffer2, 0);
-            OggOpusWriter.WriteLittleEndian(buffer2, 8, (ulong)bytes.Length, 4);
-            Buffer.BlockCopy(bytes, 0, buffer2, 12, bytes.Length);
+            OggOpusWriter.WriteLittleEndian(idHeader, 10, 312UL, 2);
+            OggOpusWriter.WriteLittleEndian(idHeader, 12, 48000UL, 4);
+            byte[] commentHeader = new byte[12 + vendor.Length + 4];
+            Encoding.ASCII.GetBytes(StringTable.GetString577(), 0, 8, commentHeader, 0);
+            OggOpusWriter.WriteLittleEndian(commentHeader, 8, (ulong)vendor.Length, 4);
+            Buffer.BlockCopy(vendor, 0, commentHeader, 12, vendor.Length);
             using (MemoryStream memoryStream = new MemoryStream())
             {
                 // Header type 2 marks the first page, 4 the last; granule accumulates 48 kHz
                 // samples so each page's granule is the end time of its packet.
-                OggOpusWriter.WritePage(memoryStream, buffer1, 0U, 0L, 2);
-                OggOpusWriter.WritePage(memoryStream, buffer2, 1U, 0L, 0);
+                OggOpusWriter.WritePage(memoryStream, idHeader, 0U, 0L, 2);
+                OggOpusWriter.WritePage(memoryStream, commentHeader, 1U, 0L, 0);
                 long granule = 0;
                 for (int index = 0; index < frames.Count; ++index)
                 {
@@ -113,24 +113,24 @@ namespace VoiceControl
         {
             // Lacing: one 255 per full 255 bytes, then the remainder; an exact multiple ends with
             // a 0 entry, so 510 bytes uses 255,255,0.
-            int num1 = data.Length / 0xFF + 1;
-            byte[] buffer = new byte[27 + num1 + data.Length];
+            int segments = data.Length / 0xFF + 1;
+            byte[] buffer = new byte[27 + segments + data.Length];
             Encoding.ASCII.GetBytes(StringTable.GetString578(), 0, 4, buffer, 0);
             buffer[5] = headerType;
             OggOpusWriter.WriteLittleEndian(buffer, 6, (ulong)granule, 8);
             OggOpusWriter.WriteLittleEndian(buffer, 14, StreamSerial, 4);
             OggOpusWriter.WriteLittleEndian(buffer, 18, sequence, 4);
-            buffer[26] = (byte)num1;
-            for (int index = 0; index < num1 - 1; ++index)
+            buffer[26] = (byte)segments;
+            for (int index = 0; index < segments - 1; ++index)
                 buffer[27 + index] = byte.MaxValue;
-            buffer[26 + num1] = (byte)(data.Length % 0xFF);
-            Buffer.BlockCopy(data, 0, buffer, 27 + num1, data.Length);
+            buffer[26 + segments] = (byte)(data.Length % 0xFF);
+            Buffer.BlockCopy(data, 0, buffer, 27 + segments, data.Length);
             // The checksum is computed with its own field still zero, then written into bytes
             // 22..25.
-            uint num2 = 0;
+            uint crc = 0;
             foreach (byte b in buffer)
-                num2 = num2 << 8 ^ OggOpusWriter.CrcTable[(int)(num2 >> 24 ^ b)];
-            OggOpusWriter.WriteLittleEndian(buffer, 22, num2, 4);
+                crc = crc << 8 ^ OggOpusWriter.CrcTable[(int)(crc >> 24 ^ b)];
+            OggOpusWriter.WriteLittleEndian(buffer, 22, crc, 4);
             output.Write(buffer, 0, buffer.Length);
         }
 
@@ -142,15 +142,15 @@ namespace VoiceControl
 
         private static uint[] BuildCrcTable()
         {
-            uint[] numArray = new uint[256];
-            for (uint index1 = 0; index1 < 256U; ++index1)
+            uint[] table = new uint[256];
+            for (uint value = 0; value < 256U; ++value)
             {
-                uint num = index1 << 24;
-                for (int index2 = 0; index2 < 8; ++index2)
-                    num = (num & 0x80000000U) != 0U ? num << 1 ^ 0x04C11DB7U : num << 1;
-                numArray[index1] = num;
+                uint crc = value << 24;
+                for (int bit = 0; bit < 8; ++bit)
+                    crc = (crc & 0x80000000U) != 0U ? crc << 1 ^ 0x04C11DB7U : crc << 1;
+                table[value] = crc;
             }
-            return numArray;
+            return table;
         }
     }
 }

@@ -67,7 +67,7 @@ namespace VoiceControl
             // A vague, cut-off or weakly matched first transcription asks for a second one before
             // resolving. That second transcription replaces the query only when it is not itself
             // too generic.
-            if (IsResolvableName(query) && retry != null && !string.IsNullOrEmpty(apiKey))
+            if (NeedsSecondTranscription(query) && retry != null && !string.IsNullOrEmpty(apiKey))
             {
                 retried = true;
                 string second = InvokeRetry(retry, log);
@@ -282,9 +282,9 @@ namespace VoiceControl
             {
                 return answer;
             }
-            bool redirectable = answer.IsLiveSports || answer.Kind == StringTable.GetString172() && answer.Value2 == StringTable.GetString154();
+            bool redirectable = answer.IsLiveSports || answer.Kind == StringTable.GetString172() && answer.Value == StringTable.GetString154();
             Uri uri;
-            if (!redirectable && answer.Kind == StringTable.GetString182() && Uri.TryCreate(answer.Value2, UriKind.Absolute, out uri))
+            if (!redirectable && answer.Kind == StringTable.GetString182() && Uri.TryCreate(answer.Value, UriKind.Absolute, out uri))
             {
                 string host = uri.Host.ToLowerInvariant();
                 redirectable = host == StringTable.GetString750() || host.EndsWith(StringTable.GetString751(), StringComparison.Ordinal);
@@ -385,7 +385,7 @@ namespace VoiceControl
         /// query is generic or cut off, or when it is three characters or fewer with no alias and
         /// only a missing or weak channel match.
         /// </summary>
-        static internal bool IsResolvableName(string query)
+        static internal bool NeedsSecondTranscription(string query)
         {
             if (IsTooGenericName(query) || IsTruncated(query))
             {
@@ -419,9 +419,9 @@ namespace VoiceControl
             {
                 return true;
             }
-            // A query of three or more words that appears inside the chat endpoint address counts
-            // as generic, so a transcription that echoed that address is not resolved.
-            return words.Split(new char[] { ' ' }).Length >= 3 && NormalizeWords(GroqClient.GetEndpoint()).Contains(words);
+            // A query of three or more words that appears inside the transcription prompt counts
+            // as generic, so a transcription that echoed that prompt is not resolved.
+            return words.Split(new char[] { ' ' }).Length >= 3 && NormalizeWords(GroqClient.GetTranscriptionPrompt()).Contains(words);
         }
 
         /// <summary>
@@ -522,19 +522,19 @@ namespace VoiceControl
         private static ResolvedAnswer ChannelAnswer(ChannelLookup.ChannelEntry channel)
         {
             string id = channel.Id.ToUpperInvariant();
-            return new ResolvedAnswer { Kind = StringTable.GetString771(), Value2 = id, Text = StringTable.GetString241() + id };
+            return new ResolvedAnswer { Kind = StringTable.GetString771(), Value = id, Text = StringTable.GetString241() + id };
         }
 
         private static ResolvedAnswer StoredChannelAnswer(ChannelLookup.ChannelEntry channel, string matchKind, StringBuilder log)
         {
             string number = ChannelStore.GetChannelId(channel.AltName);
             log.Append(StringTable.GetString729() + channel.AltName + StringTable.GetString772() + matchKind + StringTable.GetString20());
-            return new ResolvedAnswer { Kind = StringTable.GetString700(), Value2 = number, Text = StringTable.GetString706() + number };
+            return new ResolvedAnswer { Kind = StringTable.GetString700(), Value = number, Text = StringTable.GetString706() + number };
         }
 
         /// <summary>
         /// Maps a parsed action to an answer for this platform. An unknown type is rejected and
-        /// logged. The type handled at line 504 returns null without logging.
+        /// logged. The type checked last returns null without logging.
         /// </summary>
         static internal ResolvedAnswer ConvertActionReply(ActionReply action, string platform, IList<string> apps, StringBuilder log)
         {
@@ -551,7 +551,7 @@ namespace VoiceControl
                 {
                     return Reject(log, StringTable.GetString176() + value + StringTable.GetString773());
                 }
-                return new ResolvedAnswer { Kind = StringTable.GetString172(), Value2 = appId, Text = StringTable.GetString225() + appId };
+                return new ResolvedAnswer { Kind = StringTable.GetString172(), Value = appId, Text = StringTable.GetString225() + appId };
             }
             if (type == StringTable.GetString32())
             {
@@ -560,7 +560,7 @@ namespace VoiceControl
                 {
                     return Reject(log, StringTable.GetString176() + value + StringTable.GetString774());
                 }
-                return new ResolvedAnswer { Kind = StringTable.GetString32(), Value2 = value.ToLowerInvariant(), Text = text };
+                return new ResolvedAnswer { Kind = StringTable.GetString32(), Value = value.ToLowerInvariant(), Text = text };
             }
             if (type == StringTable.GetString182())
             {
@@ -568,7 +568,7 @@ namespace VoiceControl
                 {
                     return Reject(log, StringTable.GetString775());
                 }
-                ResolvedAnswer link = new ResolvedAnswer { Kind = StringTable.GetString182(), Value2 = value, Text = StringTable.GetString183() + value };
+                ResolvedAnswer link = new ResolvedAnswer { Kind = StringTable.GetString182(), Value = value, Text = StringTable.GetString183() + value };
                 // A link is marked live sports only when the action names that app, the URL has
                 // the expected prefix, and the app is installed.
                 if (string.Equals((action.App ?? string.Empty).Trim(), StringTable.GetString154(), StringComparison.OrdinalIgnoreCase) &&
@@ -644,7 +644,7 @@ namespace VoiceControl
                 // failing.
                 log.Append(StringTable.GetString781() + name + StringTable.GetString782());
                 string box = VoiceRouteBridge.CurrentBoxLabel();
-                return new ResolvedAnswer { Kind = StringTable.GetString172(), Value2 = box, Text = StringTable.GetString225() + box };
+                return new ResolvedAnswer { Kind = StringTable.GetString172(), Value = box, Text = StringTable.GetString225() + box };
             }
             return Reject(log, StringTable.GetString783() + VoiceRouteBridge.CurrentDeviceName());
         }
@@ -1023,7 +1023,7 @@ namespace VoiceControl
         internal sealed class ResolvedAnswer
         {
             internal string Kind;
-            internal string Value2;
+            internal string Value;
             internal string Text;
             internal bool IsLiveSports;
             internal string RedirectUrl;

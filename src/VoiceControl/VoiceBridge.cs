@@ -283,12 +283,12 @@ namespace VoiceControl
 				return false;
 			}
 
-			string endpoint;
+			string problem;
 			RoomFinder.FoundItems found = RoomFinder.Look(driverObjects);
-			MediaRoom room = FindSingleRoom(roomList.MediaRooms, found, body, out endpoint);
+			MediaRoom room = FindSingleRoom(roomList.MediaRooms, found, body, out problem);
 			if (room == null)
 			{
-				AppLog.Info(StringTable.GetString608() + endpoint);
+				AppLog.Info(StringTable.GetString608() + problem);
 				AppLog.Info(StringTable.GetString610() + ReportSafe(body));
 				AppLog.Info(StringTable.GetString611() + found.Report?.ToString());
 				return false;
@@ -369,11 +369,11 @@ namespace VoiceControl
 
 		/// <summary>
 		/// The one powered media room, else the one the firing names, else the one playing
-		/// the matching source. Ambiguity returns null with the candidates in <paramref name="endpoint"/>.
+		/// the matching source. Ambiguity returns null with the candidates in <paramref name="problem"/>.
 		/// </summary>
-		internal static MediaRoom FindSingleRoom(IList<MediaRoom> rooms, RoomFinder.FoundItems found, string body, out string endpoint)
+		internal static MediaRoom FindSingleRoom(IList<MediaRoom> rooms, RoomFinder.FoundItems found, string body, out string problem)
 		{
-			endpoint = null;
+			problem = null;
 			List<MediaRoom> eligible = rooms.Where(room => room.Id != BasicRoomId && IsPoweredOn(room)).ToList();
 			if (eligible.Count == 1)
 			{
@@ -381,7 +381,7 @@ namespace VoiceControl
 			}
 			if (eligible.Count == 0)
 			{
-				endpoint = StringTable.GetString621();
+				problem = StringTable.GetString621();
 				return null;
 			}
 
@@ -396,7 +396,7 @@ namespace VoiceControl
 				StringTable.GetString659(), StringComparison.OrdinalIgnoreCase) >= 0).ToList();
 			if (sourceIdentity.Count == 1) return sourceIdentity[0];
 
-			endpoint = StringTable.GetString622() + string.Join(", ",
+			problem = StringTable.GetString622() + string.Join(", ",
 				eligible.Select(room => room.Name).ToArray())
 				+ StringTable.GetString623();
 			return null;

@@ -294,7 +294,7 @@ namespace VoiceControl
                     // Routing is attempted only when an answer was resolved. Its result only
                     // chooses which suffix the reply shows.
                     bool routed = VoiceRouter.RouteVoiceCommand(answer, Array.Empty<object>());
-                    reply = answer.Kind + StringTable.GetString53() + answer.Value2 + context.Log
+                    reply = answer.Kind + StringTable.GetString53() + answer.Value + context.Log
                         + StringTable.GetString926() + (routed ? StringTable.GetString928() : StringTable.GetString927());
                 }
             }
@@ -426,7 +426,7 @@ namespace VoiceControl
         {
             return VoiceRoute.Current.DeviceName;
         }
-        internal static string CableBoxManager()
+        internal static string CurrentDriverName()
         {
             return VoiceRoute.Current.DriverName;
         }
@@ -434,12 +434,12 @@ namespace VoiceControl
         {
             return CurrentIsShield() ? StringTable.GetString727() : StringTable.GetString726();
         }
-        internal static string ClaimRoute(string lines, string boxId)
+        internal static string ClaimRoute(string portText, string boxId)
         {
             int port;
             // Only the two known ports are accepted. Anything else, including non-numeric text,
             // returns an error without touching route state.
-            if (!Int32.TryParse(lines, out port) || (port != AppleTvPort && port != ShieldPort))
+            if (!Int32.TryParse(portText, out port) || (port != AppleTvPort && port != ShieldPort))
             {
                 return StringTable.GetString957();
             }
@@ -458,10 +458,10 @@ namespace VoiceControl
                 + StringTable.GetString268() + own);
             return StringTable.GetString959() + port + StringTable.GetString960();
         }
-        internal static string AnnouncePower(string lines, string boxId)
+        internal static string AnnouncePower(string portText, string boxId)
         {
             int port;
-            if (!Int32.TryParse(lines, out port) || (port != AppleTvPort && port != ShieldPort))
+            if (!Int32.TryParse(portText, out port) || (port != AppleTvPort && port != ShieldPort))
             {
                 return StringTable.GetString957();
             }

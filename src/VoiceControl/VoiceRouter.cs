@@ -14,7 +14,7 @@ namespace VoiceControl
 {
 	/// <summary>Sends commands to the box over its local query ports {46320 · 46330}, with the control-system console as fallback.</summary>
 	[SuppressMessage("ReSharper", "EditorConfigKeyCorrectness"), SuppressMessage("ReSharper", "MemberCanBePrivate.Local")]
-	[SuppressMessage("ReSharper", "RedundantAssignment"), SuppressMessage("ReSharper", "RedundantAssignment")]
+	[SuppressMessage("ReSharper", "RedundantAssignment")]
 	internal static class VoiceRouter
 	{
 		private const int ReplyTimeoutMs = 400;
@@ -22,7 +22,7 @@ namespace VoiceControl
 		private const int LogThrottleSeconds = 30;
 
 		private static readonly object Lock = new object();
-		private static readonly object GateCmd = new object(); // guards the failure-log throttle
+		private static readonly object FailureLogLock = new object(); // guards the failure-log throttle
 
 		#region  Methods
 
@@ -30,7 +30,7 @@ namespace VoiceControl
 		/// Ending the backoff lets the next send try the port at once rather than waiting out ten
 		/// seconds.
 		/// </summary>
-		internal static void ClearBackoff(int d) { lock (Lock) { Karma.Remove(d); } }
+		internal static void ClearBackoff(int port) { lock (Lock) { BackoffUntil.Remove(port); } }
 
 		/// <summary>Fire on the active box.</summary>
 		internal static bool RouteCommand(string cmd) { return RouteCommandOn(VoiceRoute.Current, cmd); }
@@ -42,31 +42,31 @@ namespace VoiceControl
 		internal static bool RouteCommandOn(VoiceRoute r, string cmd) { return RouteToBox(r, cmd, out var _); }
 
 		/// <inheritdoc cref="RouteVoiceCommandOn"/>
-		internal static bool RouteVoiceCommand(ReplyResolver.ResolvedAnswer e, params object[] driverObjects) { return RouteVoiceCommandOn(VoiceRoute.Current, e, driverObjects); }
+		internal static bool RouteVoiceCommand(ReplyResolver.ResolvedAnswer answer, params object[] driverObjects) { return RouteVoiceCommandOn(VoiceRoute.Current, answer, driverObjects); }
 
 		/// <summary>Execute a resolved answer on <paramref name="r"/> with the driver objects the adapter
 		/// gathered at entry — the power-on fallback uses them.</summary>
-		internal static bool RouteVoiceCommandOn(VoiceRoute r, ReplyResolver.ResolvedAnswer e, params object[] driverObjects)
+		internal static bool RouteVoiceCommandOn(VoiceRoute r, ReplyResolver.ResolvedAnswer answer, params object[] driverObjects)
 		{
-			if (e.Kind == StringTable.GetString700()) return RouteViaShield(r, e.Value2);
-			if (e.RedirectUrl != null) return RouteNetflix(r, e);
-			if (e.IsLiveSports) return RouteWithFollowUp(r, e.Text);
-			if (e.Text != StringTable.GetString231()) return RouteCommandOn(r, e.Text);
+			if (answer.Kind == StringTable.GetString700()) return RouteViaShield(r, answer.Value);
+			if (answer.RedirectUrl != null) return RouteNetflix(r, answer);
+			if (answer.IsLiveSports) return RouteWithFollowUp(r, answer.Text);
+			if (answer.Text != StringTable.GetString231()) return RouteCommandOn(r, answer.Text);
 			// The power-on fallback is only tried when the bridge power-on fails.
 			return VoiceBridge.PowerOn(driverObjects) || RouteCommandOn(r, StringTable.GetString701());
 		}
 
 		/// <summary>The app's deep link first — if the reply says so, fall back to the plain command.</summary>
-		private static bool RouteNetflix(VoiceRoute r, ReplyResolver.ResolvedAnswer e)
+		private static bool RouteNetflix(VoiceRoute r, ReplyResolver.ResolvedAnswer answer)
 		{
-			if (RouteToBox(r, NetflixController.DescribeNetflixState(r, e.RedirectUrl), out var resp)) return true;
+			if (RouteToBox(r, NetflixController.DescribeNetflixState(r, answer.RedirectUrl), out var resp)) return true;
 			// Only a reply containing the marker text leads to the plain command; any other
 			// failure ends here.
 			if ((resp ?? string.Empty).IndexOf(StringTable.GetString702(), StringComparison.OrdinalIgnoreCase) < 0) return false;
 
-			AppLog.Info(StringTable.GetString703() + (e.Kind == StringTable.GetString182() ? StringTable.GetString705() : StringTable.GetString704()));
-			if (!e.IsLiveSports) return RouteCommandOn(r, e.Text);
-			return RouteWithFollowUp(r, e.Text);
+			AppLog.Info(StringTable.GetString703() + (answer.Kind == StringTable.GetString182() ? StringTable.GetString705() : StringTable.GetString704()));
+			if (!answer.IsLiveSports) return RouteCommandOn(r, answer.Text);
+			return RouteWithFollowUp(r, answer.Text);
 		}
 
 		/// <summary>Send <paramref name="key"/>, then a follow-up key if no other key went out within <see cref="Window"/> ms.</summary>
@@ -75,13 +75,13 @@ namespace VoiceControl
 			if (!RouteCommandOn(r, key)) return false;
 			// The key count is read after our own key went out, so only a later key cancels the
 			// follow-up.
-			var expected = System.Threading.Interlocked.CompareExchange(ref _input, 0, 0);
+			var expected = System.Threading.Interlocked.CompareExchange(ref _keysSent, 0, 0);
 			Crestron.SimplSharp.CTimer t = null;
 			t = new Crestron.SimplSharp.CTimer(_ =>
 			{
 				try
 				{
-					if (System.Threading.Interlocked.CompareExchange(ref _input, 0, 0) != expected) return; // another key went out meanwhile
+					if (System.Threading.Interlocked.CompareExchange(ref _keysSent, 0, 0) != expected) return; // another key went out meanwhile
 					AppLog.Info(StringTable.GetString1108());
 					RouteCommandOn(r, StringTable.GetString814());
 				}
@@ -109,7 +109,7 @@ namespace VoiceControl
 
 			var verb = cmd.Split(new[] { ' ' })[0].ToUpperInvariant();
 			if (verb == StringTable.GetString707() || verb == StringTable.GetString708() || verb == StringTable.GetString709() || verb == StringTable.GetString710())
-				System.Threading.Interlocked.Increment(ref _input);
+				System.Threading.Interlocked.Increment(ref _keysSent);
 
 			var exempt = verb == StringTable.GetString707() && cmd.EndsWith(StringTable.GetString248(), StringComparison.OrdinalIgnoreCase);
 			// Two verbs and the exempt form skip the key check; everything else needs a valid key
@@ -165,7 +165,7 @@ namespace VoiceControl
 			{
 				// While the port's deadline is in the future the send is skipped without touching
 				// the socket.
-				if (Karma.TryGetValue(port, out var dead) && DateTime.UtcNow < dead) return false; // backing off
+				if (BackoffUntil.TryGetValue(port, out var dead) && DateTime.UtcNow < dead) return false; // backing off
 				try
 				{
 					// Bound to loopback on an ephemeral port; Receive throws once the 400 ms
@@ -202,7 +202,7 @@ namespace VoiceControl
 
 				// Any failure, including no matching reply within the window, marks the port dead
 				// for ten seconds.
-				Karma[port] = DateTime.UtcNow.AddSeconds(BackoffSeconds);
+				BackoffUntil[port] = DateTime.UtcNow.AddSeconds(BackoffSeconds);
 				try { if (_client != null) _client.Close(); } catch{ }
 
 				// The socket is rebuilt on the next send, which drops any stale datagrams still
@@ -229,7 +229,7 @@ namespace VoiceControl
 		{
 			if (boxLive) return true;
 
-			lock (GateCmd)
+			lock (FailureLogLock)
 			{
 				// Within thirty seconds of the last logged failure the result is still false, just
 				// not logged.
@@ -252,13 +252,13 @@ namespace VoiceControl
 
 		#endregion
 
-		private static int _input; // keys sent so far — a pending follow-up stands down once this moves
+		private static int _keysSent; // keys sent so far — a pending follow-up stands down once this moves
 
 		private static DateTime FailedAtUtc = DateTime.MinValue; // throttle on failure log
 
 		#region  Fields
 
-		private static readonly Dictionary<int, DateTime> Karma = new Dictionary<int, DateTime>(); // per-port backoff deadline
+		private static readonly Dictionary<int, DateTime> BackoffUntil = new Dictionary<int, DateTime>(); // per-port backoff deadline
 
 		private static System.Net.Sockets.UdpClient _client;
 		private const int Window = 4000;

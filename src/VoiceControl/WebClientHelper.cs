@@ -18,11 +18,11 @@ namespace VoiceControl
         /// <summary>
         /// Starts false, so the first request tries the HttpsClient transport before WebRequest.
         /// </summary>
-        private static bool preferTrackWebRequest;
+        private static bool preferWebRequest;
         private static string winningTransport;
 
         /// Label of the transport that last succeeded.
-        internal static string GetAccessToken() { lock (ProbeLock) { return winningTransport ?? StringTable.GetString640(); } }
+        internal static string GetWinningTransport() { lock (ProbeLock) { return winningTransport ?? StringTable.GetString640(); } }
 
         /// <summary>
         /// Tries both transports at most once each, preferred one first, and returns true as soon
@@ -31,23 +31,23 @@ namespace VoiceControl
         /// </summary>
         internal static bool TrySendWithFallback(string method, string url, string headerName, string headerValue, string contentType, byte[] body, int timeoutSeconds, bool ignoreCertificateErrors, out int httpStatusCode, out string responseBody, out string errorMessage)
         {
-            bool localPreferTrackWebRequest;
+            bool localPreferWebRequest;
             lock (ProbeLock)
             {
                 // The preference is copied once under the lock so a concurrent success cannot
                 // change the order midway through this call.
-                localPreferTrackWebRequest = preferTrackWebRequest;
+                localPreferWebRequest = preferWebRequest;
             }
 
             List<string> failures = new List<string>();
             // Two entries with opposite values: each transport is tried exactly once per call.
-            bool[] order = new bool[] { localPreferTrackWebRequest, !localPreferTrackWebRequest };
+            bool[] order = new bool[] { localPreferWebRequest, !localPreferWebRequest };
 
-            foreach (bool useTrackWebRequest in order)
+            foreach (bool useWebRequest in order)
             {
                 string attemptError;
-                bool ok = useTrackWebRequest
-                    ? SendTrackWebRequest(method, url, headerName, headerValue, contentType, body, timeoutSeconds, ignoreCertificateErrors, out httpStatusCode, out responseBody, out attemptError)
+                bool ok = useWebRequest
+                    ? SendWebRequest(method, url, headerName, headerValue, contentType, body, timeoutSeconds, ignoreCertificateErrors, out httpStatusCode, out responseBody, out attemptError)
                     : SendHttpsClient(method, url, headerName, headerValue, contentType, body, timeoutSeconds, ignoreCertificateErrors, out httpStatusCode, out responseBody, out attemptError);
 
                 if (ok)
@@ -56,8 +56,8 @@ namespace VoiceControl
                     {
                         // The winner becomes the preference for later calls, so a transport that
                         // fails on this target is skipped after the first fallback.
-                        preferTrackWebRequest = useTrackWebRequest;
-                        winningTransport = useTrackWebRequest ? StringTable.GetString642() : StringTable.GetString641();
+                        preferWebRequest = useWebRequest;
+                        winningTransport = useWebRequest ? StringTable.GetString642() : StringTable.GetString641();
                     }
 
                     errorMessage = null;
@@ -151,7 +151,7 @@ namespace VoiceControl
         }
 
         /// Preferred transport: WebRequest without keep-alive.
-        private static bool SendTrackWebRequest(string method, string url, string headerName, string headerValue, string contentType, byte[] body, int timeoutSeconds, bool ignoreCertificateErrors, out int httpStatusCode, out string responseBody, out string errorMessage)
+        private static bool SendWebRequest(string method, string url, string headerName, string headerValue, string contentType, byte[] body, int timeoutSeconds, bool ignoreCertificateErrors, out int httpStatusCode, out string responseBody, out string errorMessage)
         {
             httpStatusCode = 0;
             responseBody = null;

@@ -68,7 +68,7 @@ namespace Crestron.RAD.Drivers.CableBoxes
 		{
 			_driver = driver;
 			_route = route;
-			_route.Apps = new List<string>(EndpointList.GetFallbackHosts(_route.IsShield));
+			_route.Apps = new List<string>(EndpointList.GetFallbackApps(_route.IsShield));
 			_route.Changed += OnTargetChanged;
 		}
 
@@ -100,7 +100,7 @@ namespace Crestron.RAD.Drivers.CableBoxes
 			{
 				List<string> cached = ReadCache();
 				if (cached != null) Apply(cached, StringTable.GetString125(), true);
-				else Apply(new List<string>(EndpointList.GetFallbackHosts(_route.IsShield)), StringTable.GetString126() + _route.DriverName + StringTable.GetString127(), false);
+				else Apply(new List<string>(EndpointList.GetFallbackApps(_route.IsShield)), StringTable.GetString126() + _route.DriverName + StringTable.GetString127(), false);
 			}
 			_thread = new Thread(delegate() { RefreshLoop(fetched); });
 			_thread.IsBackground = true;
@@ -320,6 +320,6 @@ namespace Crestron.RAD.Drivers.CableBoxes
 			{ StringTable.GetString163(), StringTable.GetString157() }
 		};
 		private static readonly object LatestSync = new object();
-		private static List<string> _latest = new List<string>(EndpointList.GetFallbackHosts(false));
+		private static List<string> _latest = new List<string>(EndpointList.GetFallbackApps(false));
 	}
 }

@@ -114,7 +114,7 @@ namespace Crestron.RAD.Drivers.CableBoxes
             // Counts only configured secrets that pass IsRealSecret; short or placeholder values
             // do not count.
             int realSecrets = 0;
-            foreach (string secret in DriverPorts.Hosts)
+            foreach (string secret in DriverPorts.BridgeSecrets)
             {
                 if (IsRealSecret(secret)) realSecrets++;
             }
@@ -417,7 +417,7 @@ namespace Crestron.RAD.Drivers.CableBoxes
                 }
 
                 bool fired = VoiceRouter.RouteVoiceCommandOn(route, act, new object[] { this, this.Driver });
-                AppLog.Info(StringTable.GetString679() + act.Kind + StringTable.GetString53() + act.Value2 + StringTable.GetString243() + fired);
+                AppLog.Info(StringTable.GetString679() + act.Kind + StringTable.GetString53() + act.Value + StringTable.GetString243() + fired);
             }
             catch (Exception exception)
             {
@@ -589,7 +589,7 @@ namespace Crestron.RAD.Drivers.CableBoxes
             bool haveSecret = false;
             bool verified = false;
 
-            foreach (string secret in DriverPorts.Hosts)
+            foreach (string secret in DriverPorts.BridgeSecrets)
             {
                 if (IsRealSecret(secret))
                 {

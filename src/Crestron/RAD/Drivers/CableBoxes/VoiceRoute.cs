@@ -378,11 +378,11 @@ namespace Crestron.RAD.Drivers.CableBoxes
                     double elapsedMs = (now - route._poweredOnUtc).TotalMilliseconds;
                     // A negative elapsed time is excluded, so a power-on stamped after the notice
                     // never qualifies.
-                    bool broadcast = route._poweredOnUtc > DateTime.MinValue
+                    bool poweredRecently = route._poweredOnUtc > DateTime.MinValue
                         && elapsedMs >= 0 && elapsedMs <= PowerWindowMs;
                     bool answered = route._own != null
                         && route._own.Utc >= route._poweredOnUtc;
-                    if (broadcast && !answered
+                    if (poweredRecently && !answered
                         && (powered == null || route._poweredOnUtc < powered._poweredOnUtc))
                     {
                         powered = route;
@@ -439,7 +439,7 @@ namespace Crestron.RAD.Drivers.CableBoxes
         {
             Box claimed;
             string outcome;
-            bool moved;
+            bool remember;
             List<VoiceRoute> movedInstances;
             lock (Sync)
             {
@@ -456,11 +456,11 @@ namespace Crestron.RAD.Drivers.CableBoxes
                     foreach (VoiceRoute route in Live)
                     {
                         double elapsedMs = (now - route._poweredOnUtc).TotalMilliseconds;
-                        bool broadcast = route._poweredOnUtc > DateTime.MinValue
+                        bool poweredRecently = route._poweredOnUtc > DateTime.MinValue
                             && elapsedMs >= 0 && elapsedMs <= ClaimWindowMs;
                         bool answered = route._own != null
                             && route._own.Utc >= route._poweredOnUtc;
-                        if (broadcast && !answered
+                        if (poweredRecently && !answered
                             && (claiming == null || route._poweredOnUtc < claiming._poweredOnUtc))
                         {
                             claiming = route;
@@ -494,7 +494,7 @@ namespace Crestron.RAD.Drivers.CableBoxes
 
                 // The last route follows every claim, whether assigned, held or unowned, and it is
                 // saved only when the port or id changed.
-                moved = _last == null || !_last.Same(claimed);
+                remember = _last == null || !_last.Same(claimed);
                 _last = claimed;
 
                 movedInstances = MovedLocked(before);
@@ -503,7 +503,7 @@ namespace Crestron.RAD.Drivers.CableBoxes
                     ? StringTable.GetString952() + claiming.Name
                     : Live.Count == 0 ? StringTable.GetString951() : StringTable.GetString950();
             }
-            if (moved)
+            if (remember)
             {
                 SaveLast(claimed.Port + StringTable.GetString89() + (claimed.Id ?? string.Empty));
             }
