@@ -27,12 +27,12 @@ namespace VoiceControl
 
         internal static void Store(string text, ReplyResolver.ActionReply reply, DateTime now)
         {
-            string input = ChannelLookup.KeepAlphanumeric(text ?? string.Empty);
-            if (input.Length == 0 || reply == null)
+            string normalized = ChannelLookup.KeepAlphanumeric(text ?? string.Empty);
+            if (normalized.Length == 0 || reply == null)
                 return;
             // Lifetime depends on reply type: 20 minutes, 3 minutes, or 7 days for everything
             // else.
-            TimeSpan timeSpan = reply.Type == StringTable.GetString534() ? MediumLifetime : (reply.Type == StringTable.GetString139() ? ShortLifetime : DefaultLifetime);
+            TimeSpan lifetime = reply.Type == StringTable.GetString534() ? MediumLifetime : (reply.Type == StringTable.GetString139() ? ShortLifetime : DefaultLifetime);
             lock (syncRoot)
             {
                 // When full at 300, expired entries are dropped first; if still full the whole
@@ -44,23 +44,23 @@ namespace VoiceControl
                     if (entries.Count >= MaxEntries)
                         entries.Clear();
                 }
-                entries[input] = new CacheEntry()
+                entries[normalized] = new CacheEntry()
                 {
                     Reply = reply,
-                    Expiry = now.Add(timeSpan)
+                    Expiry = now.Add(lifetime)
                 };
             }
         }
 
         internal static ReplyResolver.ActionReply GetCached(string text, DateTime now)
         {
-            string str = ChannelLookup.KeepAlphanumeric(text ?? string.Empty);
+            string normalized = ChannelLookup.KeepAlphanumeric(text ?? string.Empty);
             lock (syncRoot)
             {
                 CacheEntry entry;
                 // Expired entries are not removed on read, only hidden; they stay until a full
                 // cache prunes them.
-                return (entries.TryGetValue(str, out entry) && now < entry.Expiry) ? entry.Reply : null;
+                return (entries.TryGetValue(normalized, out entry) && now < entry.Expiry) ? entry.Reply : null;
             }
         }
     }

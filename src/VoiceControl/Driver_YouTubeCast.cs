@@ -796,9 +796,8 @@ namespace VoiceControl {
                 string id, label;
                 string[] aliases;
                 if (!match.Success) {
-                    string prefix = StringTable.GetString1067();
                     counter = counter + 1;
-                    id = prefix + counter.ToString();
+                    id = StringTable.GetString1067() + counter.ToString();
                 } else {
                     id = match.Groups[2].Value;
                 }

@@ -111,10 +111,9 @@ namespace VoiceControl
             if (string.IsNullOrEmpty(key) || key.Length < 20 || key.Length > 200
                 || key.StartsWith(StringTable.GetString474(), StringComparison.Ordinal))
                 return false;
-            string text = key;
-            for (int i = 0; i < text.Length; i++)
+            for (int i = 0; i < key.Length; i++)
             {
-                char ch = text[i];
+                char ch = key[i];
                 // Rejects space, control characters and anything outside printable ASCII
                 // (33..126), so a pasted key with an inner space fails.
                 if (ch <= 32 || ch > 126)
@@ -131,8 +130,8 @@ namespace VoiceControl
                 {
                     // Only the first line of the file is read; a file or read failure of any kind
                     // yields null, which counts as no key.
-                    string str = streamReader.ReadLine();
-                    return str == null ? null : str.Trim();
+                    string line = streamReader.ReadLine();
+                    return line == null ? null : line.Trim();
                 }
             }
             catch (Exception) { return null; }

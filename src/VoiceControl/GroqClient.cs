@@ -63,9 +63,9 @@ namespace VoiceControl
         internal static string SendChat(string model, string systemPrompt, string userPrompt, bool useTools, int timeoutSeconds, string apiKey, out bool usedTools, out string error)
         {
             usedTools = false;
-            ChatRequest chatRequest = new ChatRequest();
-            chatRequest.Model = model;
-            chatRequest.Messages = new ChatMessage[] { new ChatMessage()
+            ChatRequest request = new ChatRequest();
+            request.Model = model;
+            request.Messages = new ChatMessage[] { new ChatMessage()
             {
                 Role = StringTable.GetString488(),
                 Content = systemPrompt
@@ -74,10 +74,9 @@ namespace VoiceControl
                 Role = StringTable.GetString489(),
                 Content = userPrompt
             } };
-            chatRequest.ReasoningEffort = StringTable.GetString490();
+            request.ReasoningEffort = StringTable.GetString490();
             // Tool-using calls get a larger output budget (2048 vs 512 tokens).
-            chatRequest.MaxCompletionTokens = useTools ? 2048 : 512;
-            ChatRequest request = chatRequest;
+            request.MaxCompletionTokens = useTools ? 2048 : 512;
             if (useTools)
             {
                 request.Tools = new ChatTool[] { new ChatTool()
@@ -88,15 +87,15 @@ namespace VoiceControl
             }
             else
                 request.Temperature = 0;
-            byte[] array;
+            byte[] json;
             using (MemoryStream memoryStream = new MemoryStream())
             {
                 new DataContractJsonSerializer(typeof(ChatRequest)).WriteObject(memoryStream, request);
-                array = memoryStream.ToArray();
+                json = memoryStream.ToArray();
             }
             int status;
             string text;
-            if (!Send(StringTable.GetString482(), StringTable.GetString493(), apiKey, StringTable.GetString494(), array, timeoutSeconds, out status, out text, out error))
+            if (!Send(StringTable.GetString482(), StringTable.GetString493(), apiKey, StringTable.GetString494(), json, timeoutSeconds, out status, out text, out error))
                 return null;
             if (status == 200)
             {

@@ -238,7 +238,7 @@ namespace VoiceControl
                 string name = NormalizeChannelName(channel.Name);
                 if (name != null && seen.Add(name))
                 {
-                    AddPrograms(result, name, channel, now, null);
+                    AddPrograms(result, name, channel, now);
                 }
             }
 
@@ -282,7 +282,7 @@ namespace VoiceControl
                 }
 
                 List<ScheduleService.ScheduleEntry> programs = new List<ScheduleService.ScheduleEntry>();
-                AddPrograms(programs, match.Groups[1].Value.ToUpperInvariant(), channel, now, null);
+                AddPrograms(programs, match.Groups[1].Value.ToUpperInvariant(), channel, now);
                 foreach (ScheduleService.ScheduleEntry program in programs)
                 {
                     result.Add(new ChannelProgramPair { Region = region, Entry = program });
@@ -292,7 +292,7 @@ namespace VoiceControl
             return result;
         }
 
-        private static void AddPrograms(List<ScheduleService.ScheduleEntry> target, string networkName, Channel channel, DateTime now, string unused)
+        private static void AddPrograms(List<ScheduleService.ScheduleEntry> target, string networkName, Channel channel, DateTime now)
         {
             if (channel.Programmes == null)
             {

@@ -44,7 +44,7 @@ namespace VoiceControl
         {
             // Matching ignores case and the stripped separators, so spelling variants map to the
             // same choice.
-            string choice = ((value ?? string.Empty).ToUpperInvariant().Replace(StringTable.GetString53(), string.Empty).Replace(StringTable.GetString519(), string.Empty).Trim());
+            string choice = (value ?? string.Empty).ToUpperInvariant().Replace(StringTable.GetString53(), string.Empty).Replace(StringTable.GetString519(), string.Empty).Trim();
             if (choice.Length == 0 || choice == StringTable.GetString520() || choice == StringTable.GetString25())
             {
                 LiveTvRouter.SetLiveTv(route, StringTable.GetString520(), false, StringTable.GetString521());

@@ -436,7 +436,7 @@ namespace VoiceControl
 			try
 			{
 				return CrestronEthernetHelper.GetEthernetParameter(
-					CrestronEthernetHelper.ETHERNET_PARAMETER_TO_GET.GET_CURRENT_IP_ADDRESS, (short)0);
+					CrestronEthernetHelper.ETHERNET_PARAMETER_TO_GET.GET_CURRENT_IP_ADDRESS, 0);
 			}
 			catch (Exception)
 			{

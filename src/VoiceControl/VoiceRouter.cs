@@ -212,9 +212,9 @@ namespace VoiceControl
 			}
 		}
 
-		private static bool Tuned(string r) { var t = r.TrimStart(Array.Empty<char>()); return t.StartsWith(StringTable.GetString365(), StringComparison.Ordinal); }
+		private static bool Tuned(string r) { var t = r.TrimStart(); return t.StartsWith(StringTable.GetString365(), StringComparison.Ordinal); }
 
-		private static bool Live(string r) { var t = r.TrimStart(Array.Empty<char>()); return t.StartsWith(StringTable.GetString365(), StringComparison.Ordinal) || t.StartsWith(StringTable.GetString650(), StringComparison.Ordinal); }
+		private static bool Live(string r) { var t = r.TrimStart(); return t.StartsWith(StringTable.GetString365(), StringComparison.Ordinal) || t.StartsWith(StringTable.GetString650(), StringComparison.Ordinal); }
 
 		/// <summary>Run a command on the control-system console.</summary>
 		private static bool SendConsole(string cmd, out string resp)
