@@ -336,7 +336,7 @@ namespace VoiceControl
                 case 404:
                     // The whole list is not found, or there is no entry for this ZIP: both fall
                     // back to the built-in lineup.
-                    string foundId = status == 200 ? FindLineupLabel(body, zip) : null;
+                    string foundId = status == 200 ? FindLineupId(body, zip) : null;
                     if (foundId == null)
                     {
                         ClearLineup(zip);
@@ -430,7 +430,7 @@ namespace VoiceControl
         }
 
         /// <summary>Finds the lineup listed for a ZIP code - an exact match, otherwise one listed for its three-digit prefix.</summary>
-        internal static string FindLineupLabel(string text, string zip)
+        internal static string FindLineupId(string text, string zip)
         {
             string prefixMatch = null;
             foreach (string line in SplitLines(text))
@@ -666,7 +666,7 @@ namespace VoiceControl
             lineupId = null;
             lineupChannels = new string[0];
             // When no ZIP code is set, zipCode is null here.
-            string id = FindLineupLabel(ReadResource(StringTable.GetString290()), zipCode);
+            string id = FindLineupId(ReadResource(StringTable.GetString290()), zipCode);
             if (id == null)
             {
                 return;

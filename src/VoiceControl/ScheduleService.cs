@@ -25,7 +25,7 @@ namespace VoiceControl
 		/// The date is appended in the StringTable format used by Get; the request carries no time
 		/// part.
 		/// </summary>
-		private const string Schedule = "https://api.tvmaze.com/schedule?country=US&date=";
+		private const string ScheduleUrl = "https://api.tvmaze.com/schedule?country=US&date=";
 		private const int FreshHours = 5;
 		private const int RetryShortMinutes = 10;
 		private const int RetryLongMinutes = 180;
@@ -77,7 +77,7 @@ namespace VoiceControl
 
 		private static bool Get(DateTime now, List<ScheduleEntry> cur)
 		{
-			var url = Schedule + now.ToString(StringTable.GetString79(), CultureInfo.InvariantCulture);
+			var url = ScheduleUrl + now.ToString(StringTable.GetString79(), CultureInfo.InvariantCulture);
 			if (!WebClientHelper.TrySendWithFallback(StringTable.GetString174(), url, null, null, null, null, 5, false, out var status, out var body, out var err)) { AppLog.Info(StringTable.GetString694() + err); return false; }
 
 			// A non-200 reply and an unparsable body are logged and treated alike as failure.
@@ -170,8 +170,8 @@ namespace VoiceControl
 			if (qq == tt) return 3;
 			// Both sides need six or more characters; the allowed distance is a fifth of the
 			// longer length, rounded down, so 12 characters allow 2 edits and 9 allow 1.
-			var fuz = qq.Length >= 6 && tt.Length >= 6 && Lev(qq, tt) <= Math.Max(qq.Length, tt.Length) / 5;
-			if (fuz) return 2;
+			var near = qq.Length >= 6 && tt.Length >= 6 && EditDistance(qq, tt) <= Math.Max(qq.Length, tt.Length) / 5;
+			if (near) return 2;
 			// A single-word request never ranks as a part match; padding with separators makes the
 			// match fall on whole words.
 			return !q.Contains(StringTable.GetString53()) || !(StringTable.GetString53() + t + StringTable.GetString53()).Contains(StringTable.GetString53() + q + StringTable.GetString53()) ? 0 : 1;
@@ -195,7 +195,7 @@ namespace VoiceControl
 		}
 
 		/// <summary>Single-row DP — titles are short, there's nothing to gain from more.</summary>
-		private static int Lev(string a, string b)
+		private static int EditDistance(string a, string b)
 		{
 			var row = new int[b.Length + 1];
 			// Row j starts as the cost of building the first j characters of b from nothing.
